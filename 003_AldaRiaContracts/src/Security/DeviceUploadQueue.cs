@@ -1,0 +1,129 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Buffers;
+using System.Buffers.Binary;
+
+namespace AldaRia.Contracts.Security;
+
+/// <summary>
+/// Length-prefixed (4-byte BIG-endian int32) frame over a direct stream.
+/// </summary>
+[System.Reflection.Obfuscation(Feature = "controlflow", Exclude = true, ApplyToMembers = true)]
+public static class DirectChannel
+{
+    /// <summary>Largest accepted frame payload: 16 MiB.</summary>
+    public const int MaxFrameBytes = 16 * 1024 * 1024;
+
+    public static async Task WriteFrameAsync(Stream stream, byte[] payload, CancellationToken ct)
+    {
+        // Single contiguous write so the length prefix and payload go out together.
+        var total = 4 + payload.Length;
+        // The pool may return a larger array than requested, so only the first 4 + payload.Length
+        // bytes are written, and the array must go back to the pool even if the write throws.
+        var buf = ArrayPool<byte>.Shared.Rent(total);
+        try
+        {
+            // The frame length is big-endian here, while the signed payloads use little-endian
+            // prefixes. The two formats are separate and must not be mixed.
+            BinaryPrimitives.WriteInt32BigEndian(buf, payload.Length);
+            Buffer.BlockCopy(payload, 0, buf, 4, payload.Length);
+            await stream.WriteAsync(buf.AsMemory(0, total), ct).ConfigureAwait(false);
+            await stream.FlushAsync(ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            ArrayPool<byte>.Shared.Return(buf);
+        }
+    }
+
+    /// <summary>
+    /// Reads one frame. Returns null on EOF, a short read, or a negative / oversized length.
+    /// </summary>
+    public static async Task<byte[]?> ReadFrameAsync(Stream stream, CancellationToken ct, int maxBytes = MaxFrameBytes)
+    {
+        var lenBuf = await ReadExactlyAsync(stream, 4, ct).ConfigureAwait(false);
+        if (lenBuf is null) return null; // clean EOF
+        int len = BinaryPrimitives.ReadInt32BigEndian(lenBuf);
+        // The length is checked before any buffer is allocated, so a corrupt or hostile prefix
+        // such as 0x7FFFFFFF cannot force a 2 GiB allocation.
+        if (len < 0 || len > maxBytes) return null; // reject oversized / negative without attempting the allocation
+        // A zero length is a valid empty frame and returns an empty array, not null, so an empty
+        // message stays distinct from end of stream.
+        if (len == 0) return Array.Empty<byte>();
+        return await ReadExactlyAsync(stream, len, ct).ConfigureAwait(false);
+    }
+
+    private static async Task<byte[]?> ReadExactlyAsync(Stream stream, int count, CancellationToken ct)
+    {
+        var buffer = new byte[count];
+        int read = 0;
+        while (read < count)
+        {
+            int n = await stream.ReadAsync(buffer.AsMemory(read, count - read), ct).ConfigureAwait(false);
+            // A stream that ends partway through a frame yields null, the same result as a clean
+            // EOF, so callers cannot tell the two apart.
+            if (n == 0) return null; // EOF mid-frame → drop the frame
+            read += n;
+        }
+        return buffer;
+    }
+}
+
+/// <summary>
+/// The handshake bytes BOTH peers sign, byte-for-byte identical — the SAME canonical structure as
+/// <see cref="DeviceAuthPayload"/> (tag + length-prefixed fields, little-endian). Domain-separated (tag plus
+/// "open"/"accept") so the operator's signature can never be replayed as the agent's confirmation (or vice-versa).
+///
+/// <para><b>Open</b> (what the operator signs): session id | workstation id | nonce_O | operator ephemeral SPKI |
+/// operator identity SPKI. <b>Accept</b> (what the agent signs): session id | workstation id | nonce_O |
+/// operator ephemeral SPKI | agent ephemeral SPKI.</para>
+/// </summary>
+public static class E2eHandshakePayload
+{
+    private const string Tag = "cafe-e2e-v1";
+
+    public static byte[] BuildOpen(string sessionId, string workstationId, byte[] nonceO,
+                                   byte[] operatorEphSpki, byte[] operatorIdSpki)
+    {
+        using var ms = new MemoryStream(128);
+        // Field order, the tag, the "open" label and little-endian uint32 prefixes must match the
+        // peer byte for byte, or the signature fails to verify.
+        WriteLengthPrefixed(ms, Encoding.UTF8.GetBytes(Tag));
+        WriteLengthPrefixed(ms, Encoding.UTF8.GetBytes("open"));
+        // Null ids and keys encode exactly like empty ones, with a zero length prefix, so null and
+        // "" sign identically.
+        WriteLengthPrefixed(ms, Encoding.UTF8.GetBytes(sessionId ?? string.Empty));
+        WriteLengthPrefixed(ms, Encoding.UTF8.GetBytes(workstationId ?? string.Empty));
+        WriteLengthPrefixed(ms, nonceO ?? Array.Empty<byte>());
+        WriteLengthPrefixed(ms, operatorEphSpki ?? Array.Empty<byte>());
+        WriteLengthPrefixed(ms, operatorIdSpki ?? Array.Empty<byte>());
+        return ms.ToArray();
+    }
+
+    public static byte[] BuildAccept(string sessionId, string workstationId, byte[] nonceO,
+                                     byte[] operatorEphSpki, byte[] agentEphSpki)
+    {
+        using var ms = new MemoryStream(128);
+        WriteLengthPrefixed(ms, Encoding.UTF8.GetBytes(Tag));
+        // The "accept" label sits in the same position as "open", so a signature over one message
+        // can never verify as the other, even with identical remaining fields.
+        WriteLengthPrefixed(ms, Encoding.UTF8.GetBytes("accept"));
+        WriteLengthPrefixed(ms, Encoding.UTF8.GetBytes(sessionId ?? string.Empty));
+        WriteLengthPrefixed(ms, Encoding.UTF8.GetBytes(workstationId ?? string.Empty));
+        WriteLengthPrefixed(ms, nonceO ?? Array.Empty<byte>());
+        WriteLengthPrefixed(ms, operatorEphSpki ?? Array.Empty<byte>());
+        WriteLengthPrefixed(ms, agentEphSpki ?? Array.Empty<byte>());
+        return ms.ToArray();
+    }
+
+    private static void WriteLengthPrefixed(Stream stream, byte[] data)
+    {
+        Span<byte> lenBuf = stackalloc byte[4];
+        BinaryPrimitives.WriteUInt32LittleEndian(lenBuf, (uint)data.Length);
+        stream.Write(lenBuf);
+        stream.Write(data, 0, data.Length);
+    }
+}
