@@ -128,7 +128,7 @@ public sealed class MuxConnection : IDisposable
             // Static ids must stay below 64, which is where dynamic ids begin.
             if (spec.Id >= 64) throw new ArgumentException($"static stream {spec.Id} is not below 64");
             _streams.Add(spec.Id, new MuxStream(this, spec.Id, spec.Kind, spec.Class, spec.Group, spec.Weight,
-                spec.InitialWindow, spec.MaxWindow, (ulong)spec.InitialWindow, spec.MaxAge, local: true, open: true, spec.Name));
+                spec.InitialWindow, spec.MaxWindow, (ulong)spec.InitialWindow, spec.MaxAge, isLocal: true, isStatic: true, spec.Name));
         }
         _lastReceivedAt = _lastElicitingSentAt = Stopwatch.GetTimestamp();
         _pump = new Thread(PumpLoop) { IsBackground = true, Name = "mux pump" };
@@ -185,8 +185,8 @@ public sealed class MuxConnection : IDisposable
                     // 67 and 69, and the other end opens 64, 66 and 68.
                     var id = 64 + (_nextLocalIndex << 1) + _localBit;
                     _nextLocalIndex++;
-                    var s = new MuxStream(this, id, MuxStreamKind.Bytes, cls, group, weight,
-                        _o.DynamicWindow, _o.DynamicMaxWindow, (ulong)_o.DynamicWindow, null, local: true, open: false, $"stream {id}");
+                    var s = new MuxStream(this, id, MuxStreamKind.Reliable, cls, group, weight,
+                        _o.DynamicWindow, _o.DynamicMaxWindow, (ulong)_o.DynamicWindow, null, isLocal: true, isStatic: false, $"stream {id}");
                     s.MarkOpenPendingLocked(header.ToArray());
                     _streams[id] = s;
                     WakeLocked(s);
@@ -240,7 +240,7 @@ public sealed class MuxConnection : IDisposable
         _waiter.Poke();
     }
 
-    /// <summary>Milliseconds handed to every path's rate controller (see <see cref="MuxRateOptions.FillBackMs"/>).</summary>
+    /// <summary>Milliseconds handed to every path's rate controller (see <see cref="MuxRateController.FillBackMs"/>).</summary>
     public double FillBackMs
     {
         get { lock (Gate) return _fillBackMs; }
@@ -454,7 +454,7 @@ public sealed class MuxConnection : IDisposable
                 // have created it first. A repeated STREAM_OPEN is not queued a second time.
                 if (s is not null && !s.Announced)
                 {
-                    s.SetOpenedLocked(MuxStreamKind.Bytes, (MuxClass)f.Class, (int)Math.Min(f.Weight, 1000),
+                    s.SetOpenedLocked(MuxStreamKind.Reliable, (MuxClass)f.Class, (int)Math.Min(f.Weight, 1000),
                         f.Group == 0 ? -1 : (long)(f.Group - 1), f.Data.ToArray());
                     s.Announced = true;
                     _accept.Writer.TryWrite(s);
@@ -574,8 +574,8 @@ public sealed class MuxConnection : IDisposable
         for (var i = _peerOpened; i <= index; i++)
         {
             var sid = 64 + (i << 1) + _peerBit;
-            _streams[sid] = new MuxStream(this, sid, MuxStreamKind.Bytes, MuxClass.Bulk, -1, 1,
-                _o.DynamicWindow, _o.DynamicMaxWindow, (ulong)_o.DynamicWindow, null, local: false, open: false, $"stream {sid}");
+            _streams[sid] = new MuxStream(this, sid, MuxStreamKind.Reliable, MuxClass.Bulk, -1, 1,
+                _o.DynamicWindow, _o.DynamicMaxWindow, (ulong)_o.DynamicWindow, null, isLocal: false, isStatic: false, $"stream {sid}");
         }
         // This only moves forward. An index below _peerOpened returns at the check above and never
         // reaches this line.

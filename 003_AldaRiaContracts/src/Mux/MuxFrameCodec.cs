@@ -3,28 +3,6 @@ using System.Buffers.Binary;
 
 namespace AldaRia.Contracts.Mux;
 
-public enum MuxFrameType : byte
-{
-    Padding = 0x00,
-    Ping = 0x01,
-    Ack = 0x02,
-    Stream = 0x08,
-    MaxData = 0x10,
-    MaxStreamData = 0x11,
-    MaxStreams = 0x12,
-    StreamOpen = 0x03,
-    ResetStream = 0x13,
-    StopSending = 0x14,
-    DataBlocked = 0x19,
-
-    /// <summary>One sequenced datagram for a stream id.</summary>
-    Datagram = 0x15,
-
-    PathChallenge = 0x16,
-    PathResponse = 0x17,
-    Close = 0x18,
-}
-
 /// <summary>One tagged view over any mux frame. Fields a type does not carry are zero/empty.</summary>
 /// <remarks>
 /// Ack ranges are EXCLUSIVE-END intervals (QUIC's frame sends inclusive-first-range /

@@ -486,9 +486,9 @@ public sealed partial class MuxStream : IMuxSchedulable
                     // Folds every acknowledged range that touches _ackedBase into it, so an
                     // acknowledgment that closes a gap advances the base across all ranges already
                     // acknowledged above it.
-                    while (!_acked.IsEmpty && _acked.First.From <= _ackedBase)
+                    while (!_acked.IsEmpty && _acked.First.Start <= _ackedBase)
                     {
-                        _ackedBase = Math.Max(_ackedBase, _acked.First.To);
+                        _ackedBase = Math.Max(_ackedBase, _acked.First.End);
                         _acked.RemoveFirst();
                     }
                     // Frees only the span the base actually moved; acknowledgments above a gap are
@@ -629,10 +629,10 @@ public sealed partial class MuxStream : IMuxSchedulable
             {
                 // A held range beginning exactly at off covers the front of this data, so only the
                 // rest past it is stored.
-                if (_receivedAhead.TryFirstFrom(off, out var a) && a.From == off)
+                if (_receivedAhead.TryFirstFrom(off, out var a) && a.Start == off)
                 {
-                    data = data[(int)Math.Min((ulong)data.Length, a.To - off)..];
-                    off = Math.Min(end, a.To);
+                    data = data[(int)Math.Min((ulong)data.Length, a.End - off)..];
+                    off = Math.Min(end, a.End);
                 }
                 // Keeps an existing held segment at the same offset if it is at least as long, so
                 // a shorter duplicate never replaces it.

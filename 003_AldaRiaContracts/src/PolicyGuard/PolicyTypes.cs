@@ -5,7 +5,7 @@ namespace AldaRia.Contracts.PolicyGuard;
 /// <summary>Доступ к реестру.</summary>
 public interface IRegistryAccess
 {
-    RegValue Read(string hive, string path, string name);
+    RegValue? Read(string hive, string path, string name);
     void Write(string hive, string path, string name, RegValue value);
     void Delete(string hive, string path, string name);
 }
@@ -33,3 +33,6 @@ public enum RegKind
     MultiString = 4,
     Binary = 5,
 }
+
+/// <summary>Значение реестра: тип и данные в виде строки.</summary>
+public sealed record RegValue(RegKind Kind, string Data);

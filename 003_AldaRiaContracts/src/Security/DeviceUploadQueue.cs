@@ -17,6 +17,9 @@ public static class DirectChannel
     /// <summary>Largest accepted frame payload: 16 MiB.</summary>
     public const int MaxFrameBytes = 16 * 1024 * 1024;
 
+    /// <summary>Default mux payload of a TCP lane: a UDP lane's, so the rate controller climbs alike on both.</summary>
+    public const int MuxMaxPayload = Mux.UdpMuxPath.MaxPayloadBytes;
+
     public static async Task WriteFrameAsync(Stream stream, byte[] payload, CancellationToken ct)
     {
         // Single contiguous write so the length prefix and payload go out together.
