@@ -53,4 +53,26 @@ public class TransferTests
         Assert.Equal(file, written);
         Assert.Equal(2, asks.Count(o => o == 4096));
     }
+
+    [Fact]
+    public async Task ATunnelIdlePastThirtySecondsIsNotDeadRightAfterItSends()
+    {
+        var a = new ReliableTunnelStream("s", "f");
+        a.MarkOpen();
+        var later = DateTime.UtcNow + TimeSpan.FromMinutes(1);
+        await a.OfferFromSocketAsync(new byte[100], default);
+        Assert.NotEmpty(a.Collect(later));
+        Assert.False(a.IsDead(later + TimeSpan.FromSeconds(1)));
+        Assert.True(a.IsDead(later + ReliableTunnelStream.DeadAfter + TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public async Task APullerFailedWithACancellationThrowsItPromptly()
+    {
+        var puller = new ChunkPuller(10_000, (_, _, _) => Task.CompletedTask, (_, _, _) => Task.CompletedTask, chunkBytes: 4096);
+        puller.Fail(new OperationCanceledException("the transport went away"));
+        // Before the mend the failure read as the 400 ms lull and the pull ran on to its TimeoutException.
+        var run = Task.Run(() => puller.RunAsync(default));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
 }

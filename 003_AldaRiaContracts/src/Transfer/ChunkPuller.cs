@@ -145,9 +145,10 @@ public sealed class ChunkPuller
                     while (_pending.Reader.TryRead(out var more))
                         await ApplyAsync(more.Offset, more.Data).ConfigureAwait(false);
                 }
-                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                catch (OperationCanceledException) when (wait.IsCancellationRequested && !ct.IsCancellationRequested)
                 {
-                    // Just the lull; check for timed-out chunks below.
+                    // Just the lull; check for timed-out chunks below. An OperationCanceledException that Fail()
+                    // completed the channel with is not the lull and ends the pull.
                 }
                 catch (ChannelClosedException cex) when (cex.InnerException is not null)
                 {

@@ -232,6 +232,7 @@ public sealed class ReliableTunnelStream
                 var data = new byte[n];
                 CopyOut((int)(_sndNext - _sndUna), data);
                 if (_sndNext == _sndUna) _rtoStart = now; // the oldest unacked segment's timer starts here
+                if (_sndMax == _sndUna) _lastAckProgressUtc = now; // nothing was outstanding: the dead clock starts with this send
                 // Only bytes sent for the first time are timed. The tuple marks their end offset
                 // for SampleRtt.
                 if (end > _sndMax)
@@ -648,7 +649,7 @@ public sealed class ReliableTunnelStream
             lock (_gate) return _appEof && _lastFinUtc != DateTime.MinValue && _sndUna >= _sndNext && _count == 0 && _peerFinSeen && _rcvNext >= _peerFinOffset;
         }
     }
-    /// <summary>Nothing of yours has come back for 30s while there's data unacked.</summary>
+    /// <summary>Nothing of yours has come back for 30s since the oldest unacked data went out.</summary>
     public bool IsDead(DateTime now)
     {
         lock (_gate) return _sndNext > _sndUna && now - _lastAckProgressUtc > DeadAfter;
