@@ -128,7 +128,7 @@ public sealed class PolicyPipeServer : BackgroundService
             switch (type)
             {
                 case PolicyPipe.Msg.Status: return Ok(_core.Status());
-                case PolicyPipe.Msg.Policy: return Ok(_core.Policy());
+                case PolicyPipe.Msg.Get: return Ok(_core.Policy());
                 case PolicyPipe.Msg.Signed:
                 {
                     ManageEnvelope env;

@@ -17,12 +17,12 @@ public sealed class WindowsRegistry : IRegistryAccess
         if (raw is null) return null;
         return key.GetValueKind(name) switch
         {
-            RegistryValueKind.DWord => new RegValue(RegKind.Dword, Convert.ToInt32(raw).ToString(CultureInfo.InvariantCulture)),
-            RegistryValueKind.QWord => new RegValue(RegKind.Qword, Convert.ToInt64(raw).ToString(CultureInfo.InvariantCulture)),
-            RegistryValueKind.ExpandString => new RegValue(RegKind.Expand, (string)raw),
-            RegistryValueKind.MultiString => new RegValue(RegKind.Multi, string.Join('\0', (string[])raw)),
+            RegistryValueKind.DWord => new RegValue(RegKind.DWord, Convert.ToInt32(raw).ToString(CultureInfo.InvariantCulture)),
+            RegistryValueKind.QWord => new RegValue(RegKind.QWord, Convert.ToInt64(raw).ToString(CultureInfo.InvariantCulture)),
+            RegistryValueKind.ExpandString => new RegValue(RegKind.ExpandString, (string)raw),
+            RegistryValueKind.MultiString => new RegValue(RegKind.MultiString, string.Join('\0', (string[])raw)),
             RegistryValueKind.Binary => new RegValue(RegKind.Binary, Convert.ToBase64String((byte[])raw)),
-            _ => new RegValue(RegKind.Str, raw.ToString() ?? string.Empty),
+            _ => new RegValue(RegKind.String, raw.ToString() ?? string.Empty),
         };
     }
 
@@ -34,12 +34,12 @@ public sealed class WindowsRegistry : IRegistryAccess
         {
             // Dword and Qword data must be an invariant-culture decimal string; a parse failure
             // throws out of Write.
-            case RegKind.Dword: key.SetValue(name, int.Parse(value.Data, CultureInfo.InvariantCulture), RegistryValueKind.DWord); break;
-            case RegKind.Qword: key.SetValue(name, long.Parse(value.Data, CultureInfo.InvariantCulture), RegistryValueKind.QWord); break;
-            case RegKind.Expand: key.SetValue(name, value.Data, RegistryValueKind.ExpandString); break;
+            case RegKind.DWord: key.SetValue(name, int.Parse(value.Data, CultureInfo.InvariantCulture), RegistryValueKind.DWord); break;
+            case RegKind.QWord: key.SetValue(name, long.Parse(value.Data, CultureInfo.InvariantCulture), RegistryValueKind.QWord); break;
+            case RegKind.ExpandString: key.SetValue(name, value.Data, RegistryValueKind.ExpandString); break;
             // Multi-string values are joined with NUL on read and split on NUL here, so each
             // element must not itself contain NUL.
-            case RegKind.Multi: key.SetValue(name, value.Data.Split('\0'), RegistryValueKind.MultiString); break;
+            case RegKind.MultiString: key.SetValue(name, value.Data.Split('\0'), RegistryValueKind.MultiString); break;
             case RegKind.Binary: key.SetValue(name, Convert.FromBase64String(value.Data), RegistryValueKind.Binary); break;
             default: key.SetValue(name, value.Data, RegistryValueKind.String); break;
         }
