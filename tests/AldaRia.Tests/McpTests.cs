@@ -55,7 +55,7 @@ public sealed class DeskStandIn : IDisposable
 }
 
 [Collection("control pipe")]
-public class McpTests(DeskStandIn _) : IClassFixture<DeskStandIn>
+public class McpTests : IClassFixture<DeskStandIn>
 {
     [Fact]
     public async Task InitializePingAndToolsList()

@@ -34,7 +34,7 @@ public static class DeviceAuthPayload
         return ms.ToArray();
     }
 
-    private static void WriteLengthPrefixed(Stream stream, byte[] data)
+    internal static void WriteLengthPrefixed(Stream stream, byte[] data)
     {
         Span<byte> lenBuf = stackalloc byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(lenBuf, (uint)data.Length);
