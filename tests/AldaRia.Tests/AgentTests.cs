@@ -8,23 +8,23 @@ public class AgentTests
 {
     private static readonly string Agent = Path.Combine(AppContext.BaseDirectory, "AldaRia.Agent");
 
-    private static Process Start(string? verb, string? scDir = null)
+    /// <summary>stubs/sc in the checkout the tests were built from.</summary>
+    private static readonly string StandIn = FindStandIn();
+
+    private static string FindStandIn()
     {
-        var psi = new ProcessStartInfo(Agent) { RedirectStandardOutput = true, RedirectStandardError = true };
-        if (verb != null) psi.ArgumentList.Add(verb);
-        if (scDir != null)
-        {
-            var repo = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(repo.FullName, "stubs", "sc"))) repo = repo.Parent!;
-            psi.Environment["PATH"] = Path.Combine(repo.FullName, "stubs", "sc") + ":" + psi.Environment["PATH"];
-            psi.Environment["SC_STAND_IN_DIR"] = scDir;
-        }
-        return Process.Start(psi)!;
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "sc"))) dir = dir.Parent!;
+        return Path.Combine(dir.FullName, "stubs", "sc");
     }
 
+    /// <summary>One control verb of the agent program with the sc.exe stand-in first on PATH, keeping its state in scDir.</summary>
     private static (int Code, string Output) Run(string verb, string scDir)
     {
-        using var p = Start(verb, scDir);
+        var psi = new ProcessStartInfo(Agent, [verb]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.Environment["PATH"] = StandIn + ":" + psi.Environment["PATH"];
+        psi.Environment["SC_STAND_IN_DIR"] = scDir;
+        using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
         p.WaitForExit();
         return (p.ExitCode, output);
@@ -59,7 +59,7 @@ public class AgentTests
             return new StreamReader(file).ReadToEnd();
         }
 
-        using var agent = Start(null);
+        using var agent = Mcp.Start("AldaRia.Agent.dll");
         try
         {
             string[] started = ["AldaRia agent service starting", "control-pipe server", "helper supervisor", "desktop watcher",
