@@ -78,4 +78,27 @@ public class MuxTests
         var ex = await Assert.ThrowsAsync<IOException>(() => got.ReadMessageAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Contains("inside a message", ex.Message);
     }
+
+    [Fact]
+    public void AckRangesDecodeAscendingAsWritten()
+    {
+        (ulong, ulong)[] sent = [(1, 3), (5, 8), (10, 20)];
+        var packet = new byte[64];
+        var w = new MuxFrameWriter(packet);
+        Assert.True(w.Ack(sent, 0));
+        var r = new MuxFrameReader(packet.AsSpan(0, w.Length));
+        Assert.True(r.TryRead(out var ack));
+        var got = new (ulong, ulong)[8];
+        Assert.Equal(sent, got[..MuxFrameReader.DecodeAckRanges(in ack, got)]);
+    }
+
+    [Fact]
+    public async Task ALaneWhoseWriteIsCancelledOnItsOwnIsMarkedBroken()
+    {
+        var key = RandomNumberGenerator.GetBytes(MuxCrypto.KeyBytes);
+        using var lane = new FramedMuxPath("timed out", (_, _) => throw new TaskCanceledException("the write timed out"));
+        lane.Send(new MuxCrypto(key, key, isDesk: true), 0, [1, 2, 3]);
+        for (var i = 0; i < 100 && !lane.IsBroken; i++) await Task.Delay(50);
+        Assert.True(lane.IsBroken);
+    }
 }

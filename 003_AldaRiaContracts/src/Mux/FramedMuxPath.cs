@@ -147,7 +147,7 @@ public class FramedMuxPath : MuxPath, IDisposable
                 Interlocked.Increment(ref _sent);
             }
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested) { }
         catch (Exception) { _broken = true; }
         // Leftover packets are dropped, not written again.
         while (_out.Reader.TryRead(out _)) { }

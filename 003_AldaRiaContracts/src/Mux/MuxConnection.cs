@@ -737,7 +737,7 @@ public sealed class MuxConnection : IDisposable
         }
     }
 
-    /// <summary>Every acknowledgement range, in the order they arrive: each packet is looked up once, and a packet already done is
+    /// <summary>Every acknowledgement range, lowest first: each packet is looked up once, and a packet already done is
     /// not counted again, so a range repeated across two ACKs counts once. The records are found by number because the sent list
     /// is sorted by it.</summary>
     private MuxError? OnAckLocked(in MuxFrame f, PathState via, long now, out string? why)

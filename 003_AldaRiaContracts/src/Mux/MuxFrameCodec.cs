@@ -249,6 +249,7 @@ public ref struct MuxFrameReader
             largest = end - length;
             into[n++] = (largest, end + 1);
         }
+        into[..n].Reverse(); // decoded newest first; callers get them ascending
         return n;
     }
 
