@@ -139,7 +139,6 @@ internal static class McpServer
             if (request is not JsonObject msg) { await WriteAsync(stdout, Error(null, -32600, "Invalid request")); continue; }
 
             var id = msg["id"]?.DeepClone();
-            var method = msg["method"]?.GetValue<string>();
             // Requests without an id are notifications and get no reply, even when the method is
             // unknown. The id is deep-cloned so it can be put into the reply object; a JsonNode
             // can belong to only one parent.
@@ -147,6 +146,7 @@ internal static class McpServer
 
             try
             {
+                var method = msg["method"]?.GetValue<string>();
                 // Unknown methods yield null and are answered with -32601; a known method always
                 // returns a non-null object, so null here means not found.
                 var result = method switch
