@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using AldaRia.Agent.Service;
+using AldaRia.Agent.Service.PolicyGuard;
 
 internal class Program
 {
@@ -34,7 +35,7 @@ internal class Program
         // stop the others.
         builder.Services.AddHostedService<Worker>();
         builder.Services.AddHostedService<WorkerSupervisor>();
-        builder.Services.AddHostedService<AldaRia.Agent.Service.PolicyGuard.PolicyPipeServer>();
+        builder.Services.AddHostedService<PolicyPipeServer>();
 
         // Run blocks until the host stops. The exit code is always 0 on this path.
         builder.Build().Run();

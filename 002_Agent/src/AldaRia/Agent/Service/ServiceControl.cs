@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.ServiceProcess;
-using AldaRia.Contracts.PolicyGuard;
+using AldaRia.Agent.Service.PolicyGuard;
 
 namespace AldaRia.Agent.Service;
 
@@ -67,7 +67,7 @@ public static class ServiceControl
         // runs after this.
         try
         {
-            var undone = AldaRia.Agent.Service.PolicyGuard.PolicyPipeServer.RevertAll();
+            var undone = PolicyPipeServer.RevertAll();
             Console.WriteLine($"PolicyGuard: {undone.Restored} change(s) undone"
                 + (undone.Errors.Count > 0 ? "; errors: " + string.Join("; ", undone.Errors) : ""));
         }

@@ -11,7 +11,7 @@ internal sealed class StubControlPipeServer : IControlPipeServer
     /// </summary>
     public Task StartAsync(CancellationToken ct)
     {
-        ServiceLog.Info("control-pipe server: stub (step 5/6)");
+        ServiceLog.Info("control-pipe server: stub");
         return Task.CompletedTask;
     }
 }
@@ -20,7 +20,7 @@ internal sealed class StubHelperSupervisor : IHelperSupervisor
 {
     public Task StartAsync(CancellationToken ct)
     {
-        ServiceLog.Info("helper supervisor: stub (step 6)");
+        ServiceLog.Info("helper supervisor: stub");
         return Task.CompletedTask;
     }
 }
@@ -29,7 +29,7 @@ internal sealed class StubDesktopWatcher : IDesktopWatcher
 {
     public Task StartAsync(CancellationToken ct)
     {
-        ServiceLog.Info("desktop watcher: stub (step 10)");
+        ServiceLog.Info("desktop watcher: stub");
         return Task.CompletedTask;
     }
 }

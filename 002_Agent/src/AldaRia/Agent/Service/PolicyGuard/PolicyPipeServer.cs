@@ -23,11 +23,11 @@ public sealed class PolicyPipeServer : BackgroundService
 
     public PolicyPipeServer()
     {
-        var storeService = new PolicyStore();
+        var store = new PolicyStore();
         // Failing to lock the store directory is logged and tolerated, so the service still starts
         // and serves.
-        try { storeService.Secure(); } catch (Exception e) { ServiceLog.Warn("policyguard: could not secure " + storeService.Dir + ": " + e.Message); }
-        _core = new PolicyAgentCore(storeService, new WindowsRegistry(), Version, log: m => ServiceLog.Info("policyguard: " + m));
+        try { store.Secure(); } catch (Exception e) { ServiceLog.Warn("policyguard: could not secure " + store.Dir + ": " + e.Message); }
+        _core = new PolicyAgentCore(store, new WindowsRegistry(), Version, log: m => ServiceLog.Info("policyguard: " + m));
     }
 
     /// <summary>The build version: the informational version without its source suffix, else the assembly version.</summary>
@@ -112,7 +112,7 @@ public sealed class PolicyPipeServer : BackgroundService
                 var reply = payload.Length > MaxRequest ? Fail("Request too large.") : Handle((PolicyPipe.Msg)type, payload);
                 // Every reply uses frame type 0x80 with a JSON body, whatever the request type
                 // was.
-                await PipeFraming.WriteAsync(pipe, (byte)0x80, Encoding.UTF8.GetBytes(ManageProtocol.ToJson(reply)), cts.Token).ConfigureAwait(false);
+                await PipeFraming.WriteAsync(pipe, (byte)PolicyPipe.Msg.Reply, Encoding.UTF8.GetBytes(ManageProtocol.ToJson(reply)), cts.Token).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) { }
