@@ -120,7 +120,7 @@ public sealed class MuxConnection : IDisposable
         _maxAckDelayTicks = (long)(_o.MaxAckDelay.TotalSeconds * Frequency);
         // Packets are built with a payload of at most 1171 bytes, and a datagram leaves 200 of
         // them for framing (see MaxDatagramBytes).
-        _scheduler = new MuxScheduler(1171, _o.BulkFloorAfter, _o.BulkFloorEvery);
+        _scheduler = new MuxScheduler(UdpMuxPath.MaxPayloadBytes, _o.BulkFloorAfter, _o.BulkFloorEvery);
         _peerMaxData = _maxData = (ulong)_o.ConnectionWindow;
         _peerMaxStreams = _grantedToPeer = (ulong)_o.MaxStreams;
         foreach (var spec in _o.StaticStreams)
@@ -170,8 +170,8 @@ public sealed class MuxConnection : IDisposable
     {
         // The header goes in the STREAM_OPEN frame itself, so it is capped at 1024 bytes to fit in
         // one packet.
-        if (header.Length > 1024)
-            throw new ArgumentException($"a stream header is at most {1024} bytes", nameof(header));
+        if (header.Length > MuxFrameReader.MaxHeaderBytes)
+            throw new ArgumentException($"a stream header is at most {MuxFrameReader.MaxHeaderBytes} bytes", nameof(header));
         while (true)
         {
             Task room;
@@ -672,7 +672,7 @@ public sealed class MuxConnection : IDisposable
     #region Helpers
     internal bool IsClosedLocked => _closing || _terminated;
     internal Exception? CloseException => _closeCode != MuxError.None ? new MuxException(_closeCode, _closeReason) : null;
-    internal int MaxDatagramBytes => 1171 - DatagramReserve;
+    internal int MaxDatagramBytes => UdpMuxPath.MaxPayloadBytes - DatagramReserve;
     /// <summary>
     /// Math.Min keeps the unsigned subtraction from wrapping when more has been sent than the
     /// current limit allows.
@@ -746,7 +746,7 @@ public sealed class MuxConnection : IDisposable
         if (!_anySent || f.Largest > _largestSent) { why = $"ACK of packet {f.Largest}, never sent"; return MuxError.Protocol; }
         // This is room for 257 decoded ranges. DecodeAckRanges is given the span, so it cannot
         // write more ranges than the span holds.
-        Span<(ulong Low, ulong High)> ranges = stackalloc (ulong, ulong)[257];
+        Span<(ulong Low, ulong High)> ranges = stackalloc (ulong, ulong)[MuxFrameReader.MaxAckRanges + 1];
         var count = MuxFrameReader.DecodeAckRanges(in f, ranges);
         // Indexed by path: handling an ACK walks the sent list once, and ordering the samples here keeps the rate controllers
         // out of the per-packet loop.
@@ -953,7 +953,7 @@ public sealed class MuxConnection : IDisposable
     private (MuxPath? wasActive, MuxPath? nowActive) RunTimersLocked(long now)
     {
         // Idle is measured from the last packet that arrived on any path.
-        if ((now - _lastReceivedAt) / (double)Frequency > _o.IdleTimeout.TotalSeconds)
+        if ((now - _lastReceivedAt) / Frequency > _o.IdleTimeout.TotalSeconds)
         {
             CloseLocked(MuxError.IdleTimeout, $"nothing from the peer for {_o.IdleTimeout.TotalSeconds:0} s", byPeer: false);
             return (null, null);
@@ -989,7 +989,7 @@ public sealed class MuxConnection : IDisposable
         }
         // The keep-alive ping goes only when nothing is in flight. Outstanding data already gets a
         // reply, or else triggers a probe timeout.
-        if (_inFlight == 0 && (now - _lastElicitingSentAt) / (double)Frequency >= _o.KeepAlive.TotalSeconds) _pingPending = true;
+        if (_inFlight == 0 && (now - _lastElicitingSentAt) / Frequency >= _o.KeepAlive.TotalSeconds) _pingPending = true;
         // Nothing has come by the active path for the takeover time, and something has come more recently by another: the peer
         // has moved there, and the connection follows.
         if (_o.FollowPeer && now - _active.LastReceivedAt > (long)(_o.FollowerFailover.TotalSeconds * Frequency))
@@ -1162,10 +1162,10 @@ public sealed class MuxConnection : IDisposable
             // that packet's arrival as microseconds since this end's _epoch, which the peer uses
             // for one-way delay.
             var delaySinceLargest = (ulong)Math.Max(0, (now - _largestReceivedAt) * 1000000 / Frequency);
-            var delaySinceFirst = (ulong)Math.Max(0, (_largestReceivedAt - _epoch) * 1000000 / Frequency);
+            var receivedAtMicros = (ulong)Math.Max(0, (_largestReceivedAt - _epoch) * 1000000 / Frequency);
             // The ACK state is cleared only if the frame fitted, so an ACK that did not fit stays
             // due.
-            if (w.Ack(_received.AsSpan(), delaySinceLargest, MaxAckRanges, delaySinceFirst)) { _elicitingSinceAck = 0; _ackNow = false; _ackDeadline = 0; }
+            if (w.Ack(_received.AsSpan(), delaySinceLargest, MaxAckRanges, receivedAtMicros)) { _elicitingSinceAck = 0; _ackNow = false; _ackDeadline = 0; }
         }
         if (_sendMaxData && w.MaxData(_maxData)) { _sendMaxData = false; sent.Add(new SentFrame(SentKind.MaxData, null, _maxData, 0, false)); }
         if (_sendMaxStreams && w.MaxStreams(_peerBit, _grantedToPeer)) { _sendMaxStreams = false; sent.Add(new SentFrame(SentKind.MaxStreams, null, _grantedToPeer, 0, false)); }

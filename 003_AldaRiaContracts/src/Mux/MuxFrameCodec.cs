@@ -99,12 +99,12 @@ public ref struct MuxFrameReader
             return Fail();
         f.Type = (MuxFrameType)t;
 
-        switch (t)
+        switch (f.Type)
         {
-            case 0x01:
+            case MuxFrameType.Ping:
                 return true;
 
-            case 0x02:
+            case MuxFrameType.Ack:
                 if (!Var(out f.Largest) || !Var(out f.AckDelayMicros) || !Var(out f.ReceivedAtMicros)
                     || !Var(out f.RangeCount) || !Var(out f.FirstRange))
                     return Fail();
@@ -135,7 +135,7 @@ public ref struct MuxFrameReader
                 }
                 return true;
 
-            case 0x03:
+            case MuxFrameType.StreamOpen:
                 if (!Var(out f.Id) || !Var(out f.Kind) || !Var(out f.Class) || !Var(out f.Weight) || !Var(out f.Group))
                     return Fail();
                 if (!Bytes(MaxHeaderBytes, out f.Data))
@@ -144,7 +144,7 @@ public ref struct MuxFrameReader
 
             // Types 0x08 to 0x0F are STREAM: bit 4 means an offset is present, bit 2 a length is
             // present, bit 1 is FIN.
-            case >= 0x08 and <= 0x0F:
+            case >= MuxFrameType.Stream and <= (MuxFrameType)0x0F:
                 if (!Var(out f.Id))
                     return Fail();
                 if ((t & 4) != 0 && !Var(out f.Offset))
@@ -168,33 +168,33 @@ public ref struct MuxFrameReader
                 f.Type = MuxFrameType.Stream;
                 return true;
 
-            case 0x10:
+            case MuxFrameType.MaxData:
                 if (!Var(out f.Value)) { return Fail(); }
                 return true;
 
-            case 0x11:
+            case MuxFrameType.MaxStreamData:
                 if (!Var(out f.Id) || !Var(out f.Value))
                     return Fail();
                 return true;
 
-            case 0x12:
+            case MuxFrameType.MaxStreams:
                 // MAX_STREAMS is meaningful only for the two initiators (RFC 9000
                 // 4.6); any other value is a protocol violation.
                 if (!Var(out f.Id) || f.Id > 1 || !Var(out f.Value))
                     return Fail();
                 return true;
 
-            case 0x13:
+            case MuxFrameType.ResetStream:
                 if (!Var(out f.Id) || !Var(out f.Value) || !Var(out f.FinalSize))
                     return Fail();
                 return true;
 
-            case 0x14:
+            case MuxFrameType.StopSending:
                 if (!Var(out f.Id) || !Var(out f.Value))
                     return Fail();
                 return true;
 
-            case 0x15:
+            case MuxFrameType.Datagram:
                 if (!Var(out f.Id) || !Var(out f.Value))
                     return Fail();
                 // Datagram data has no cap of its own; the bytes left in the packet are its only
@@ -203,7 +203,7 @@ public ref struct MuxFrameReader
                     return Fail();
                 return true;
 
-            case 0x16 or 0x17:
+            case MuxFrameType.PathChallenge or MuxFrameType.PathResponse:
                 // The check is done before slicing so a packet cut short is marked as an error,
                 // not thrown out of Slice.
                 if (_pos + 8 > _src.Length)
@@ -212,14 +212,14 @@ public ref struct MuxFrameReader
                 _pos += 8;
                 return true;
 
-            case 0x18:
+            case MuxFrameType.Close:
                 // The error code, then the reason phrase: varint length + bytes.
                 if (!Var(out f.Value)) { return Fail(); }
                 if (!Bytes(MaxReasonBytes, out f.Data))
                     return Fail();
                 return true;
 
-            case 0x19:
+            case MuxFrameType.Blocked:
                 if (!Var(out f.Id) || !Var(out f.Value))
                     return Fail();
                 return true;
@@ -295,7 +295,7 @@ public ref struct MuxFrameWriter
     public readonly int Length => _pos;
     public readonly int Remaining => _dst.Length - _pos;
 
-    public bool Ping() => One(0x01);
+    public bool Ping() => One((byte)MuxFrameType.Ping);
 
     /// <summary>Zero bytes; the reader skips runs of them wherever they stand.</summary>
     public bool Padding(int bytes)
@@ -329,7 +329,7 @@ public ref struct MuxFrameWriter
             // Each try rewinds to the start, so a try that failed leaves no bytes behind.
             _pos = start;
             // firstRange + top.Start equals top.End - 1, the largest number acknowledged.
-            if (V(0x02) && V(firstRange + top.Start) && V(ackDelayMicros) && V(receivedAtMicros) && V((ulong)i)
+            if (V((ulong)MuxFrameType.Ack) && V(firstRange + top.Start) && V(ackDelayMicros) && V(receivedAtMicros) && V((ulong)i)
                 && V(top.End - 1 - top.Start))
             {
                 var highest = top.Start;
@@ -356,7 +356,7 @@ public ref struct MuxFrameWriter
                            scoped ReadOnlySpan<byte> header)
     {
         var start = _pos;
-        if (V(0x03) && V(id) && V(kind) && V(cls) && V(weight) && V(group) && V((ulong)header.Length)
+        if (V((ulong)MuxFrameType.StreamOpen) && V(id) && V(kind) && V(cls) && V(weight) && V(group) && V((ulong)header.Length)
             && Raw(header))
         {
             return true;
@@ -407,15 +407,15 @@ public ref struct MuxFrameWriter
 
     // ---- control frames ---------------------------------------------------
 
-    public bool MaxData(ulong limit) => Frame(0x10, limit);
-    public bool MaxStreamData(ulong id, ulong limit) => Frame(0x11, id, limit);
+    public bool MaxData(ulong limit) => Frame((byte)MuxFrameType.MaxData, limit);
+    public bool MaxStreamData(ulong id, ulong limit) => Frame((byte)MuxFrameType.MaxStreamData, id, limit);
     /// <summary>MaxStreams: raises the initiator's share of open streams —
     /// towards the PEER when the sender is this end, towards us when it is the
     /// peer (RFC 9000 4.6).</summary>
-    public bool MaxStreams(ulong initiator, ulong count) => Frame(0x12, initiator, count);
-    public bool ResetStream(ulong id, ulong code, ulong finalSize) => Frame(0x13, id, code, finalSize);
+    public bool MaxStreams(ulong initiator, ulong count) => Frame((byte)MuxFrameType.MaxStreams, initiator, count);
+    public bool ResetStream(ulong id, ulong code, ulong finalSize) => Frame((byte)MuxFrameType.ResetStream, id, code, finalSize);
 
-    public bool StopSending(ulong id, ulong code) => Frame(0x14, id, code);
+    public bool StopSending(ulong id, ulong code) => Frame((byte)MuxFrameType.StopSending, id, code);
 
     /// <summary>Bytes a Datagram frame takes before its data.</summary>
     public static int DatagramHeaderSize(ulong id, ulong seq, int length) =>
@@ -426,14 +426,14 @@ public ref struct MuxFrameWriter
     public bool Datagram(ulong id, ulong seq, scoped ReadOnlySpan<byte> data)
     {
         var start = _pos;
-        if (V(0x15) && V(id) && V(seq) && V((ulong)data.Length) && Raw(data))
+        if (V((ulong)MuxFrameType.Datagram) && V(id) && V(seq) && V((ulong)data.Length) && Raw(data))
             return true;
         _pos = start;
         return false;
     }
 
-    public bool PathChallenge(scoped ReadOnlySpan<byte> eight) => PathFrame(0x16, eight);
-    public bool PathResponse(scoped ReadOnlySpan<byte> eight) => PathFrame(0x17, eight);
+    public bool PathChallenge(scoped ReadOnlySpan<byte> eight) => PathFrame((byte)MuxFrameType.PathChallenge, eight);
+    public bool PathResponse(scoped ReadOnlySpan<byte> eight) => PathFrame((byte)MuxFrameType.PathResponse, eight);
 
     /// <summary>Connection-level close with a code and a reason, cut to
     /// <see cref="MuxFrameReader.MaxReasonBytes"/>.</summary>
@@ -443,13 +443,13 @@ public ref struct MuxFrameWriter
         // The reason is cut to what the reader accepts, so a long reason never makes the peer fail
         // the whole packet.
         if (reason.Length > MuxFrameReader.MaxReasonBytes) { reason = reason[..MuxFrameReader.MaxReasonBytes]; }
-        if (V(0x18) && V(code) && V((ulong)reason.Length) && Raw(reason))
+        if (V((ulong)MuxFrameType.Close) && V(code) && V((ulong)reason.Length) && Raw(reason))
             return true;
         _pos = start;
         return false;
     }
 
-    public bool Blocked(ulong streamIdPlusOne, ulong limit) => Frame(0x19, streamIdPlusOne, limit);
+    public bool Blocked(ulong streamIdPlusOne, ulong limit) => Frame((byte)MuxFrameType.Blocked, streamIdPlusOne, limit);
 
     /// <summary>PathChallenge/PathResponse are exactly 8 opaque bytes (QUIC 19.17–19.18).</summary>
     private bool PathFrame(byte type, scoped ReadOnlySpan<byte> eight)

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel.DataAnnotations;
 using AldaRia.Contracts.Grpc;
 
 namespace AldaRia.Contracts.Mux;

@@ -140,7 +140,7 @@ public sealed class MuxRangeSet
     {
         int i = FirstEndingAfter(value);
         if (i >= _ranges.Count) { range = default; return false; }
-        range = (global::System.Math.Max(value, _ranges[i].Start), _ranges[i].End);
+        range = (Math.Max(value, _ranges[i].Start), _ranges[i].End);
         return true;
     }
 

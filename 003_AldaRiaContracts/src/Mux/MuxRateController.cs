@@ -63,8 +63,7 @@ public sealed class MuxRateController
     public MuxRateController(MuxRateOptions? options = null)
     {
         _o = options ?? new MuxRateOptions();
-        var target = _o.QueueTarget;
-        _targetMs = target.TotalMilliseconds;
+        _targetMs = _o.QueueTarget.TotalMilliseconds;
         _rate = _bulkRate = _o.InitialRate;
         // All clocks start at the same timestamp, so the first round and the first buckets are
         // timed from construction.
@@ -523,8 +522,8 @@ public sealed class MuxRateController
 
     private void RefillBulk(long now)
     {
-        double first = Math.Max(2 * PacketBytes, _bulkRate * _o.Burst.TotalSeconds);
-        _bulkTokens = Math.Min(first, _bulkTokens + (now - _bulkRefill) * _bulkRate / Frequency);
+        double burst = Math.Max(2 * PacketBytes, _bulkRate * _o.Burst.TotalSeconds);
+        _bulkTokens = Math.Min(burst, _bulkTokens + (now - _bulkRefill) * _bulkRate / Frequency);
         _bulkRefill = now;
     }
 

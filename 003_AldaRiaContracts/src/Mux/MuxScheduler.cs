@@ -86,24 +86,24 @@ public sealed class MuxScheduler
     public bool BulkHeld { get; set; }
 
     /// <summary>Whether a bulk stream has work waiting.</summary>
-    public bool BulkWaiting => HasWork(3);
+    public bool BulkWaiting => HasWork((int)MuxClass.Bulk);
 
     /// <summary>The next stream to send a packet for, else null if there is nothing to send.</summary>
     public IMuxSchedulable? Next(long now)
     {
-        var pick = PickInClass(0);
+        var pick = PickInClass((int)MuxClass.Control);
         if (pick != null) return pick;
-        if (_bulkFloorEvery > 0 && !BulkHeld && HasWork(3))
+        if (_bulkFloorEvery > 0 && !BulkHeld && HasWork((int)MuxClass.Bulk))
         {
             // With no class 1 or 2 work, bulk is not being held back, so the wait timer restarts.
-            if (!HasWork(1) && !HasWork(2)) _bulkHeldSince = 0;
+            if (!HasWork((int)MuxClass.Interactive) && !HasWork((int)MuxClass.Messaging)) _bulkHeldSince = 0;
             else
             {
                 if (_bulkHeldSince == 0) _bulkHeldSince = now;
                 if (now - _bulkHeldSince >= _bulkFloorAfterTicks
                     && (_packetHasBulk || _packetsSinceBulk >= _bulkFloorEvery - 1))
                 {
-                    pick = PickInClass(3);
+                    pick = PickInClass((int)MuxClass.Bulk);
                     if (pick != null) return pick;
                 }
             }
@@ -111,7 +111,7 @@ public sealed class MuxScheduler
         else _bulkHeldSince = 0;
         for (int c = 1; c < Classes; c++)
         {
-            if (c == 3 && BulkHeld) continue;
+            if (c == (int)MuxClass.Bulk && BulkHeld) continue;
             pick = PickInClass(c);
             if (pick != null) return pick;
         }

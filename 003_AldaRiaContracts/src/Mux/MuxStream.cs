@@ -16,7 +16,7 @@ namespace AldaRia.Contracts.Mux;
 ///
 /// <para>All of this type's operations are thread safe.</para>
 /// </summary>
-[global::System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true, Feature = "controlflow")]
+[Obfuscation(Exclude = true, ApplyToMembers = true, Feature = "controlflow")]
 public sealed partial class MuxStream : IMuxSchedulable
 {
     /// <summary>The largest reliable message, in bytes.</summary>
@@ -345,7 +345,7 @@ public sealed partial class MuxStream : IMuxSchedulable
             case MuxStreamKind.Datagram:
                 // Datagrams older than the maximum age are dropped before sending; an age of zero
                 // means no limit.
-                while (_datagrams.Count > 0 && _maxAgeTicks > 0 && now - _datagrams.Peek().Item3 > _maxAgeTicks)
+                while (_datagrams.Count > 0 && _maxAgeTicks > 0 && now - _datagrams.Peek().Enqueued > _maxAgeTicks)
                 {
                     _datagrams.Dequeue();
                     _messagesDropped++;
@@ -816,7 +816,7 @@ public sealed partial class MuxStream : IMuxSchedulable
         // A chunk is freed only when fully acknowledged and either not the last or full; a partly
         // filled last chunk stays because AppendLocked keeps writing into it, and dropping it
         // would lose the bytes it still takes.
-        while (_chunkHead < _chunks.Count && (ulong)(_chunks[_chunkHead].Offset + (ulong)_chunks[_chunkHead].Length) <= _ackedBase && (_chunkHead < _chunks.Count - 1 || _chunks[_chunkHead].Length == _chunks[_chunkHead].Data.Length))
+        while (_chunkHead < _chunks.Count && _chunks[_chunkHead].Offset + (ulong)_chunks[_chunkHead].Length <= _ackedBase && (_chunkHead < _chunks.Count - 1 || _chunks[_chunkHead].Length == _chunks[_chunkHead].Data.Length))
             _chunks[_chunkHead++] = null!;
         // Compacts the list only when more than 32 freed slots make up over half of it, so the
         // O(n) RemoveRange runs rarely and each removal is paid for by the slots it reclaims.

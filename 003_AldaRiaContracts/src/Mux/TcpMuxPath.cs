@@ -44,7 +44,7 @@ public sealed class TcpMuxPath : FramedMuxPath
             while (true)
             {
                 // The peer's frame, length-checked. Null is a clean peer close.
-                var bytes = await DirectChannel.ReadFrameAsync(_stream, ct, 16 * 1024 * 1024).ConfigureAwait(false);
+                var bytes = await DirectChannel.ReadFrameAsync(_stream, ct, DirectChannel.MaxFrameBytes).ConfigureAwait(false);
                 if (bytes is null)
                 {
                     break;

@@ -18,7 +18,7 @@ public sealed class UdpMuxPath : MuxPath
     /// <summary>The datagram size every link carries.</summary>
     public const int MaxDatagram = 1200;
     /// <summary>The largest payload frame(1200 - 13 - tag 16)</summary>
-    public const int MaxPayloadBytes = MaxDatagram - HeaderBytes - 16;
+    public const int MaxPayloadBytes = MaxDatagram - HeaderBytes - MuxCrypto.TagBytes;
 
     private readonly uint _connectionTag;
     private readonly Action<ReadOnlyMemory<byte>> _send;
@@ -33,7 +33,7 @@ public sealed class UdpMuxPath : MuxPath
 
     public override string Name { get; }
     public override int MaxPayload => MaxPayloadBytes;
-    public override int Overhead => HeaderBytes + 16;
+    public override int Overhead => HeaderBytes + MuxCrypto.TagBytes;
     public long DatagramsSent => Interlocked.Read(ref _sent);
     public long DatagramsReceived => Interlocked.Read(ref _received);
     public long DatagramsRejected => Interlocked.Read(ref _rejected);
@@ -46,7 +46,7 @@ public sealed class UdpMuxPath : MuxPath
     {
         // The buffer is exactly header, ciphertext and tag, so the tag is written into the last 16
         // bytes that Seal receives.
-        var d = new byte[HeaderBytes + payload.Length + 16];
+        var d = new byte[HeaderBytes + payload.Length + MuxCrypto.TagBytes];
         d[0] = TypeMux;
         BinaryPrimitives.WriteUInt32BigEndian(d.AsSpan(1, 4), _connectionTag);
         BinaryPrimitives.WriteUInt64BigEndian(d.AsSpan(5, 8), pn);
@@ -66,7 +66,7 @@ public sealed class UdpMuxPath : MuxPath
         payload = Array.Empty<byte>();
         // Too short, another type or another connection's tag: dropped before any crypto,
         // without counting it as rejected.
-        if (wire.Length < HeaderBytes + 16 || wire[0] != TypeMux) return false;
+        if (wire.Length < HeaderBytes + MuxCrypto.TagBytes || wire[0] != TypeMux) return false;
         // Header offsets are type at 0, tag at 1 to 4 and packet number at 5 to 12. They must
         // match the layout Send writes.
         var tag = BinaryPrimitives.ReadUInt32BigEndian(wire.Slice(1, 4));
@@ -75,12 +75,12 @@ public sealed class UdpMuxPath : MuxPath
 
         // Open straight into the exactly-sized payload: the AEAD output IS the payload, so
         // the datagram is never copied and re-copied into the owned buffer.
-        var ctLen = wire.Length - HeaderBytes - 16;
+        var ctLen = wire.Length - HeaderBytes - MuxCrypto.TagBytes;
         // A datagram of exactly 29 bytes gives a zero-length payload that still has to pass the
         // tag check.
         var owned = new byte[ctLen];
         if (!crypto.TryOpen(pn, wire.Slice(0, HeaderBytes), wire.Slice(HeaderBytes, ctLen),
-                            wire.Slice(wire.Length - 16), owned))
+                            wire.Slice(wire.Length - MuxCrypto.TagBytes), owned))
         {
             // Only datagrams that carry our type and tag but fail authentication are counted here.
             Interlocked.Increment(ref _rejected);
