@@ -26,7 +26,7 @@ public static class PipeAuth
     /// <summary>
     /// Кэш отпечатка подписи этого процесса (см. <see cref="OwnSignerThumbprint"/>).
     /// </summary>
-    private static string _ownSigner;
+    private static string? _ownSigner;
     private static bool _ownSignerRead;
 
     /// <summary>

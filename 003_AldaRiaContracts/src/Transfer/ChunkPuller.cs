@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 
-#nullable enable
 namespace AldaRia.Contracts.Transfer;
 
 /// <summary>

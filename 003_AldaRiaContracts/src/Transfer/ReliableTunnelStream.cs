@@ -340,7 +340,7 @@ public sealed class ReliableTunnelStream
 
     private void Receive(TunnelMessage m)
     {
-        var dataSent = false;
+        var dropped = false;
         if (m.Data.Length > 0)
         {
             var data = m.Data.Memory;
@@ -354,18 +354,18 @@ public sealed class ReliableTunnelStream
             if (data.Length > 0 && off == _rcvNext)
             {
                 if (Accept(data)) { _queueFull = false; DrainHeld(); }
-                else dataSent = _queueFull = true;      // queue's full: drop it and withhold the ack
+                else dropped = _queueFull = true;      // queue's full: drop it and withhold the ack
             }
             else if (data.Length > 0 && off > _rcvNext)
             {
                 // The out-of-order segment is dropped without an ack while the in-order queue is
                 // refusing data.
-                if (_queueFull) dataSent = true;        // still full, holding it would spend the window we just asked senders to give up
+                if (_queueFull) dropped = true;        // still full, holding it would spend the window we just asked senders to give up
                 else Hold(off, data);
             }
         }
         if (m.Fin) { _peerFinSeen = true; _peerFinOffset = m.Offset; }
-        if (!dataSent) _ackPending = true; // a dropped segment gets no ack
+        if (!dropped) _ackPending = true; // a dropped segment gets no ack
         CompleteIfPeerDone();
     }
 
@@ -533,13 +533,13 @@ public sealed class ReliableTunnelStream
             _slowStart = false;
         }
         // Fractional: truncating here makes a small decrease integer-stuck.
-        var gainBytes = (TargetDelay - queue).TotalMilliseconds / TargetDelay.TotalMilliseconds;
+        var gain = (TargetDelay - queue).TotalMilliseconds / TargetDelay.TotalMilliseconds;
         // The floor of -2 caps the shrink to twice the growth rate, whatever the delay spike.
-        gainBytes = Math.Max(-2.0, gainBytes); // a spike can't undo an hour of growth in one ack
+        gain = Math.Max(-2.0, gain); // a spike can't undo an hour of growth in one ack
         // Worked example: at the 10ms target with queue 0, the gain is 1.0. With a 256 KB window
         // and 32 KB acked, the window grows by 1 × 32K × 32K / 256K = 4 KB. A whole window acked
         // over one round trip adds about one segment.
-        var change = gainBytes * ackedBytes * SegmentBytes / _cwnd; // ~1 segment per rtt at target
+        var change = gain * ackedBytes * SegmentBytes / _cwnd; // ~1 segment per rtt at target
         _cwnd = (int)Math.Clamp(_cwnd + change, MinWindowBytes, (double)MaxWindowBytes);
     }
 
