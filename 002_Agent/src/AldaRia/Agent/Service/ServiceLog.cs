@@ -13,7 +13,7 @@ public static class ServiceLog
     public static readonly string Dir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "Cafe", "logs");
-    private static readonly string File = Path.Combine(Dir, "agent-service.log");
+    private static readonly string LogPath = Path.Combine(Dir, "agent-service.log");
 
     public static void Info(string msg) => Write("INFO", msg);
     public static void Warn(string msg) => Write("WARN", msg);
@@ -30,7 +30,7 @@ public static class ServiceLog
                 // The directory is created on every write, so the log comes back if the folder is
                 // deleted while the service runs.
                 Directory.CreateDirectory(Dir);
-                System.IO.File.AppendAllText(File,
+                File.AppendAllText(LogPath,
                     $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {msg}{Environment.NewLine}");
             }
         }
