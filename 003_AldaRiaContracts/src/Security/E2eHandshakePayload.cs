@@ -1,5 +1,4 @@
 using System;
-using System.Buffers.Binary;
 using System.IO;
 using System.Text;
 
@@ -52,11 +51,5 @@ public static class E2eHandshakePayload
         return ms.ToArray();
     }
 
-    private static void WriteLengthPrefixed(Stream stream, byte[] data)
-    {
-        Span<byte> lenBuf = stackalloc byte[4];
-        BinaryPrimitives.WriteUInt32LittleEndian(lenBuf, (uint)data.Length);
-        stream.Write(lenBuf);
-        stream.Write(data, 0, data.Length);
-    }
+    private static void WriteLengthPrefixed(Stream stream, byte[] data) => DeviceAuthPayload.WriteLengthPrefixed(stream, data);
 }
